@@ -183,6 +183,8 @@ namespace DnsOptimizer
         /// about 24 s.
         /// </summary>
         public const int TimeoutMs = 1000;
+        // Set by /server:ADDR; when set, every query goes there instead of the candidate's address.
+        public static string Server;
         private static int _seq;
 
         public static DnsResult Test(DnsCandidate c, Action<int, string> progress)
@@ -246,7 +248,7 @@ namespace DnsOptimizer
                     // When nothing arrives in time, Receive throws and the catch below turns that
                     // into a null response.
                     c.Client.ReceiveTimeout = TimeoutMs;
-                    c.Send(pkt, pkt.Length, server, 53);
+                    c.Send(pkt, pkt.Length, string.IsNullOrEmpty(Server) ? server : Server, 53);
                     IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
                     resp = c.Receive(ref ep);
                 }
@@ -720,7 +722,8 @@ namespace DnsOptimizer
 
     /// <summary>
     /// /autotest starts a test as soon as the form loads. /offscreen hides the window position.
-    /// Both switches are matched case-insensitively.
+    /// /server:ADDR sends every DNS query to ADDR instead of each candidate's address.
+    /// All switches are matched case-insensitively.
     /// </summary>
     static class Program
     {
@@ -735,6 +738,7 @@ namespace DnsOptimizer
                 {
                     if (string.Compare(a, "/autotest", true) == 0) AutoTest = true;
                     if (string.Compare(a, "/offscreen", true) == 0) Offscreen = true;
+                    if (a.StartsWith("/server:", StringComparison.OrdinalIgnoreCase)) DnsTester.Server = a.Substring(8);
                 }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
