@@ -24,20 +24,17 @@ namespace System.Management
         {
             Match m = Wql.Match(query);
             if (!m.Success) throw new NotSupportedException("WMI stand-in cannot run: " + query);
+            // A quoted value has its WQL escapes undone; TRUE and FALSE compare as bools.
+            object wanted = null;
+            if (m.Groups[1].Success)
+                wanted = m.Groups[3].Success
+                    ? (object)Regex.Replace(m.Groups[3].Value, @"\\(.)", "$1")
+                    : string.Compare(m.Groups[2].Value, "TRUE", true) == 0;
             List<ManagementObject> found = new List<ManagementObject>();
             foreach (string[] row in AdapterTable.Read())
             {
                 ManagementObject o = new ManagementObject(row);
-                if (m.Groups[1].Success)
-                {
-                    object value = o[m.Groups[1].Value];
-                    // A quoted value has its WQL escapes undone; TRUE and FALSE compare as bools.
-                    object wanted = m.Groups[3].Success
-                        ? (object)Regex.Replace(m.Groups[3].Value, @"\\(.)", "$1")
-                        : string.Compare(m.Groups[2].Value, "TRUE", true) == 0;
-                    if (!wanted.Equals(value)) continue;
-                }
-                found.Add(o);
+                if (wanted == null || wanted.Equals(o[m.Groups[1].Value])) found.Add(o);
             }
             return new ManagementObjectCollection(found);
         }
