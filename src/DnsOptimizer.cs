@@ -102,8 +102,8 @@ namespace DnsOptimizer
             // Escapes the value for a WQL string literal. Backslashes must be doubled first;
             // otherwise the backslash added before a quote would be doubled as well.
             string settingId = (adapter.SettingId ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-            ManagementObjectSearcher s = new ManagementObjectSearcher(
-                "SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID = '" + settingId + "'");
+            using (ManagementObjectSearcher s = new ManagementObjectSearcher(
+                "SELECT * FROM Win32_NetworkAdapterConfiguration WHERE SettingID = '" + settingId + "'"))
             using (ManagementObjectCollection objs = s.Get())
             {
                 // Only the first match is used; an empty result throws below.
@@ -118,13 +118,12 @@ namespace DnsOptimizer
             ManagementObject o = GetConfigObject(adapter);
             try
             {
-                // EnableDNS takes host name, domain, server search order and suffix search order.
-                // Only the server order is set; the other three stay null.
-                object[] args = new object[] { null, null, servers, null };
-                object result = o.InvokeMethod("EnableDNS", args);
+                // SetDNSServerSearchOrder sets this adapter's server list, in the given order.
+                object[] args = new object[] { servers };
+                object result = o.InvokeMethod("SetDNSServerSearchOrder", args);
                 // Any nonzero return value is reported as failure.
                 uint code = Convert.ToUInt32(result);
-                if (code != 0) throw new Exception("EnableDNS 返回错误码 " + code);
+                if (code != 0) throw new Exception("SetDNSServerSearchOrder 返回错误码 " + code);
             }
             finally { o.Dispose(); }
         }
@@ -149,12 +148,12 @@ namespace DnsOptimizer
             // s so Apply and Reset never block longer on it.
             try
             {
-                Process p = Process.Start(new ProcessStartInfo("ipconfig", "/flushdns")
+                using (Process p = Process.Start(new ProcessStartInfo("ipconfig", "/flushdns")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false
-                });
-                if (p != null) p.WaitForExit(5000);
+                }))
+                    if (p != null) p.WaitForExit(5000);
             }
             catch { }
         }
@@ -567,9 +566,9 @@ namespace DnsOptimizer
                         item.SubItems.Add(r.Combined >= 9998 ? "-" : r.Combined.ToString("0.0"));
                         item.SubItems.Add(r.Rate);
                         string st = r.FailCount == 0 ? "正常" : (r.FailCount + " 失败");
-                        // The first two non-current rows become primary and backup. The current
-                        // DNS is never recommended.
-                        if (!r.IsCurrent && recommended < 2)
+                        // The first two non-current rows with replies become primary and backup.
+                        // The current DNS and unavailable servers are never recommended.
+                        if (!r.IsCurrent && r.Combined < 9998 && recommended < 2)
                         {
                             item.ForeColor = Color.FromArgb(0, 128, 0);
                             st = (recommended == 0) ? "推荐主" : "推荐备";
@@ -612,7 +611,7 @@ namespace DnsOptimizer
             List<DnsResult> pick = new List<DnsResult>();
             foreach (DnsResult r in sorted)
             {
-                if (r.IsCurrent) continue;
+                if (r.IsCurrent || r.Combined >= 9998) continue;
                 pick.Add(r);
                 if (pick.Count >= 2) break;
             }

@@ -75,13 +75,12 @@ namespace System.Management
             }
         }
 
-        // EnableDNS takes the server list as its third argument, SetDNSServerSearchOrder as its
-        // first; either is stored as this adapter's DNS list.
+        // SetDNSServerSearchOrder, the only instance method served, stores its first argument as
+        // this adapter's DNS list.
         public object InvokeMethod(string methodName, object[] args)
         {
             string[] servers;
-            if (methodName == "EnableDNS") servers = (string[])args[2];
-            else if (methodName == "SetDNSServerSearchOrder") servers = (string[])args[0];
+            if (methodName == "SetDNSServerSearchOrder") servers = (string[])args[0];
             else throw new NotSupportedException("No such method: " + methodName);
             List<string[]> table = AdapterTable.Read();
             foreach (string[] r in table)

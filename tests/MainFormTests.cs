@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Reflection;
 using System.Threading;
@@ -109,6 +110,59 @@ namespace DnsOptimizer.Tests
                     Assert.True(Find<Button>(form, "一键应用最优DNS").Enabled);
                     Assert.StartsWith("测试完成", Status(form));
                 });
+            });
+        }
+
+        // Ends a run with the given results, as RunTests does, and returns the 状态 column.
+        private static List<string> Finish(MainForm form, params DnsResult[] results)
+        {
+            List<string> states = new List<string>();
+            On(form, delegate
+            {
+                typeof(MainForm).GetField("results", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, new List<DnsResult>(results));
+                typeof(MainForm).GetMethod("FinishTest", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                foreach (Control c in form.Controls) if (c is ListView) foreach (ListViewItem item in ((ListView)c).Items) states.Add(item.SubItems[6].Text);
+            });
+            return states;
+        }
+
+        // Answers the message box with this caption once it opens.
+        private static void Answer(MainForm form, string caption)
+        {
+            Form box = null;
+            Until(delegate { On(form, delegate { foreach (Form f in Application.OpenForms) if (f.Text == caption) box = f; }); return box != null; });
+            On(form, delegate { box.DialogResult = DialogResult.OK; });
+        }
+
+        [Fact]
+        public void UnreachableServersAreNeitherRecommendedNorApplied()
+        {
+            RunProgram(new[] { "/offscreen", "/server:127.0.0.1" }, delegate (MainForm form)
+            {
+                // What DnsTester returns for a resolver that never answers.
+                DnsResult silent = new DnsResult { Name = "silent", Ip = "127.0.0.4", HotAvg = 9999, ColdAvg = 9999, FailCount = 24 };
+                DnsResult current = new DnsResult { Name = "当前DNS", Ip = "127.0.0.1", IsCurrent = true, HotAvg = 1, ColdAvg = 1, OkCount = 24 };
+                Assert.Equal(new[] { "正常", "24 失败" }, Finish(form, current, silent).ToArray());
+                Button apply = null;
+                On(form, delegate
+                {
+                    apply = Find<Button>(form, "一键应用最优DNS");
+                    Assert.False(apply.Enabled);
+                    Assert.Equal("测试完成，但没有可推荐的公共 DNS。", Status(form));
+                });
+
+                DnsResult reached = new DnsResult { Name = "reached", Ip = "127.0.0.3", HotAvg = 1, ColdAvg = 1, OkCount = 24 };
+                Assert.Equal(new[] { "推荐主", "24 失败" }, Finish(form, silent, reached).ToArray());
+                using (new AdapterTable())
+                {
+                    form.BeginInvoke((MethodInvoker)delegate { apply.PerformClick(); });
+                    Answer(form, "确认设置");
+                    Answer(form, "完成");
+                    // The adapter is read again once the last box closes.
+                    string st = null;
+                    Until(delegate { On(form, delegate { st = Status(form); }); return st.StartsWith("网卡："); });
+                    Assert.Equal("网卡：Loopback Ethernet Adapter    当前DNS：127.0.0.3", st);
+                }
             });
         }
     }
