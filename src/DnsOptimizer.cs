@@ -548,10 +548,10 @@ namespace DnsOptimizer
                 lv.Items.Clear();
                 if (results != null && results.Count > 0)
                 {
-                    int dns = 0;
+                    int fastPublic = 0;
                     // Counts public candidates whose hot average is under 3 ms. Three or more
                     // triggers the hint below that results may be intercepted and converging.
-                    foreach (DnsResult r in results) if (!r.IsCurrent && r.HotAvg < 3) dns++;
+                    foreach (DnsResult r in results) if (!r.IsCurrent && r.HotAvg < 3) fastPublic++;
 
                     // OrderBy is stable, so ties keep candidate order, with the current servers
                     // first.
@@ -582,7 +582,7 @@ namespace DnsOptimizer
                         msg = "测试完成。绿色两行为推荐设置。";
                     else
                         msg = "测试完成，但没有可推荐的公共 DNS。";
-                    if (dns >= 3) msg += "提示：疑似存在DNS透明代理，测速结果趋同仅供参考。";
+                    if (fastPublic >= 3) msg += "提示：疑似存在DNS透明代理，测速结果趋同仅供参考。";
                     else if (recommended > 0) msg += "点击「一键应用最优DNS」即可生效。";
                     SetStatus(msg);
 
