@@ -119,8 +119,7 @@ namespace DnsOptimizer
             try
             {
                 // SetDNSServerSearchOrder sets this adapter's server list, in the given order.
-                object[] args = new object[] { servers };
-                object result = o.InvokeMethod("SetDNSServerSearchOrder", args);
+                object result = o.InvokeMethod("SetDNSServerSearchOrder", new object[] { servers });
                 // Any nonzero return value is reported as failure.
                 uint code = Convert.ToUInt32(result);
                 if (code != 0) throw new Exception("SetDNSServerSearchOrder 返回错误码 " + code);
