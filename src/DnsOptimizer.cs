@@ -500,24 +500,20 @@ namespace DnsOptimizer
                 int idx = 0;
                 foreach (DnsCandidate c in candidates)
                 {
-                    // Copies are taken per iteration so the progress delegate uses this candidate,
-                    // not a later one.
-                    int row = idx;
-                    DnsCandidate cc = c;
                     SetStatus("正在测试 " + c.Name + "（" + c.Ip + "）...");
-                    SetRowText(row, 6, "测试中");
+                    SetRowText(idx, 6, "测试中");
 
-                    DnsResult r = DnsTester.Test(cc, delegate (int pct, string info)
+                    DnsResult r = DnsTester.Test(c, delegate (int pct, string info)
                     {
-                        SetStatus("正在测试 " + cc.Name + "（" + cc.Ip + "）：" + info + "  " + pct + "%");
+                        SetStatus("正在测试 " + c.Name + "（" + c.Ip + "）：" + info + "  " + pct + "%");
                     });
                     results.Add(r);
 
-                    SetRowText(row, 2, r.HotAvg >= 9998 ? "-" : r.HotAvg.ToString("0.0"));
-                    SetRowText(row, 3, r.ColdAvg >= 9998 ? "-" : r.ColdAvg.ToString("0.0"));
-                    SetRowText(row, 4, r.Combined >= 9998 ? "-" : r.Combined.ToString("0.0"));
-                    SetRowText(row, 5, r.Rate);
-                    SetRowText(row, 6, r.FailCount == 0 ? "正常" : (r.FailCount + " 失败"));
+                    SetRowText(idx, 2, r.HotAvg >= 9998 ? "-" : r.HotAvg.ToString("0.0"));
+                    SetRowText(idx, 3, r.ColdAvg >= 9998 ? "-" : r.ColdAvg.ToString("0.0"));
+                    SetRowText(idx, 4, r.Combined >= 9998 ? "-" : r.Combined.ToString("0.0"));
+                    SetRowText(idx, 5, r.Rate);
+                    SetRowText(idx, 6, r.FailCount == 0 ? "正常" : (r.FailCount + " 失败"));
                     idx++;
                 }
             }
